@@ -48,6 +48,8 @@ namespace MechBaby
             Scribe_Values.Look(ref xenotypeName, "xenotypeName");
             Scribe_Defs.Look(ref iconDef, "iconDef");
             Scribe_Values.Look(ref wombTier, "wombTier", 1);
+            // Only the tier number is saved, so the fitted womb's extension is looked up again.
+            if (Scribe.mode == LoadSaveMode.PostLoadInit) wombTierExt = MechBabyJobUtility.GetWombTierExtension(pawn);
         }
 
         private CompProperties_CanGestate GestationProps

@@ -6,6 +6,7 @@
  * tracker and consumes one item. On failure, it drops the item.
  */
 using System.Collections.Generic;
+using System.Linq;
 using RimWorld;
 using Verse;
 using Verse.AI;
