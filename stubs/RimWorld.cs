@@ -243,7 +243,8 @@ namespace RimWorld
 
 	public static class MechanitorUtility
 	{
-		public static Pawn GetOverseer(this Pawn mech) => mech.overseer;
+		/// <summary>The game keeps a mech's overseer as a direct relation of the mech.</summary>
+		public static Pawn GetOverseer(this Pawn mech) => mech.relations?.DirectRelations.FirstOrDefault(r => r.def.defName == "Overseer")?.otherPawn;
 	}
 
 	public class Building_Bed : Building

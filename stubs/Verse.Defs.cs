@@ -119,8 +119,10 @@ namespace Verse
 		{
 			foreach (XmlElement child in node.ChildNodes.OfType<XmlElement>())
 			{
-				FieldInfo field = obj.GetType().GetField(child.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-					?? throw new InvalidOperationException(obj.GetType().Name + " has no field " + child.Name);
+				FieldInfo field = obj.GetType().GetField(child.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+				// The game reads fields (graphics, moods, categories) that the stand-in has no use for; the mod's own types must match.
+				if (field == null && obj.GetType().Assembly == typeof(Def).Assembly) continue;
+				if (field == null) throw new InvalidOperationException(obj.GetType().Name + " has no field " + child.Name);
 				field.SetValue(obj, ParseValue(field.FieldType, child));
 			}
 		}

@@ -365,8 +365,6 @@ namespace Verse
 		public Name Name;
 		public Faction factionInt;
 		public DevelopmentalStage developmentalStage = DevelopmentalStage.Adult;
-		/// <summary>The stand-in's overseer link of a mech (the game keeps it as a mechanitor relation).</summary>
-		public Pawn overseer;
 		public bool Drafted;
 		public Pawn_HealthTracker health;
 		public Pawn_RelationsTracker relations;
@@ -412,7 +410,6 @@ namespace Verse
 			Scribe_Values.Look(ref ofPlayer, "ofPlayer");
 			if (Scribe.mode == LoadSaveMode.LoadingVars && ofPlayer) factionInt = Faction.OfPlayer;
 			Scribe_Values.Look(ref developmentalStage, "developmentalStage", DevelopmentalStage.Adult);
-			Scribe_References.Look(ref overseer, "overseer");
 			Scribe_Values.Look(ref Drafted, "drafted");
 			Scribe_Deep.Look(ref health, "health", this);
 			Scribe_Deep.Look(ref relations, "relations");
