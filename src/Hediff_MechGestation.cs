@@ -208,6 +208,12 @@ namespace MechBaby
                 false, false, false, -1, 0, false
             ));
 
+            // A custom xenotype has no def, so the baby takes its stored name and icon.
+            if (xenotypeName != null) {
+                baby.genes.xenotypeName = xenotypeName;
+                baby.genes.iconDef = iconDef;
+            }
+
             // 부모 - 아기 인연 고정 (Parent 역할 텍스트 표시용)
             if (father != null) {
                 // Only the father is added as a Parent relation. The mech's link to the child is

@@ -182,7 +182,7 @@ namespace MechBaby
 			// keeping the mech still until the work is done.
 			work.tickAction = delegate {
 				Pawn targetPawn = (Pawn)this.job.GetTarget(TargetIndex.B).Thing;
-				if (targetPawn.CurJob != null)
+				if (targetPawn.CurJob != null && targetPawn.CurJob.def != JobDefOf.Wait_MaintainPosture)
 					targetPawn.jobs.StopAll();
 			};
 			yield return work;
