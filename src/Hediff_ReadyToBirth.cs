@@ -17,9 +17,9 @@ namespace MechBaby
     public class Hediff_ReadyToBirth : HediffWithComps
     {
         public Pawn father;
-        public RimWorld.XenotypeDef xenotype;
+        public XenotypeDef xenotype;
         public string xenotypeName;
-        public RimWorld.XenotypeIconDef iconDef;
+        public XenotypeIconDef iconDef;
         public int wombTier = 1;
 
         public override void ExposeData() {

@@ -29,7 +29,7 @@ namespace MechBaby
 		{
 			// Reserves the mech for this one pawn, so no other colonist can start a job on the
 			// same mech at the same time.
-			return this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, (ReservationLayerDef)null, errorOnFailed);
+			return this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, null, errorOnFailed);
 		}
 
 		protected override IEnumerable<Toil> MakeNewToils()
@@ -135,9 +135,9 @@ namespace MechBaby
 		public override bool TryMakePreToilReservations(bool errorOnFailed)
 		{
 			// Use multiple steps: first reserve sperm, then reserve mech separately
-			if (!this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, (ReservationLayerDef)null, errorOnFailed))
+			if (!this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, null, errorOnFailed))
 				return false;
-			if (!this.pawn.Reserve(this.job.GetTarget(TargetIndex.B), this.job, 1, 1, (ReservationLayerDef)null, errorOnFailed))
+			if (!this.pawn.Reserve(this.job.GetTarget(TargetIndex.B), this.job, 1, 1, null, errorOnFailed))
 				return false;
 			return true;
 		}
@@ -251,7 +251,7 @@ namespace MechBaby
 		private const TargetIndex MechInd = TargetIndex.A;
 		public override bool TryMakePreToilReservations(bool errorOnFailed)
 		{
-			return this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, (ReservationLayerDef)null, errorOnFailed);
+			return this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, null, errorOnFailed);
 		}
 
 		protected override IEnumerable<Toil> MakeNewToils()
@@ -327,10 +327,10 @@ namespace MechBaby
 
 		public override bool TryMakePreToilReservations(bool errorOnFailed)
 		{
-			if (!this.pawn.Reserve((LocalTargetInfo)Mech, job, 1, 1, null, errorOnFailed))
+			if (!this.pawn.Reserve(Mech, job, 1, 1, null, errorOnFailed))
 				return false;
 			// Reserves the bed with the maximum number of pawns set to its sleeping-slot count.
-			if (!this.pawn.Reserve((LocalTargetInfo)Bed, job, Bed.SleepingSlotsCount, 0, null, errorOnFailed))
+			if (!this.pawn.Reserve(Bed, job, Bed.SleepingSlotsCount, 0, null, errorOnFailed))
 				return false;
 			return true;
 		}
@@ -354,7 +354,7 @@ namespace MechBaby
 				// job has no expiry and is player-forced, so it is not replaced on the way.
 				Mech.jobs.StopAll();
 				var mechSlot = Bed.GetSleepingSlotPos(1);
-				var gotoJob = JobMaker.MakeJob(JobDefOf.Goto, (LocalTargetInfo)mechSlot);
+				var gotoJob = JobMaker.MakeJob(JobDefOf.Goto, mechSlot);
 				gotoJob.locomotionUrgency = LocomotionUrgency.Walk;
 				gotoJob.expiryInterval = -1;
 				gotoJob.checkOverrideOnExpire = false;
@@ -369,7 +369,7 @@ namespace MechBaby
 			{
 				// The colonist walks onto slot 0; PatherArrival finishes this toil on arrival.
 				var slot = Bed.GetSleepingSlotPos(0);
-				pawn.pather.StartPath((LocalTargetInfo)slot, PathEndMode.OnCell);
+				pawn.pather.StartPath(slot, PathEndMode.OnCell);
 			};
 			gotoBed.defaultCompleteMode = ToilCompleteMode.PatherArrival;
 			yield return gotoBed;
