@@ -29,30 +29,29 @@ namespace MechBaby
 		{
 			// Reserves the mech for this one pawn, so no other colonist can start a job on the
 			// same mech at the same time.
-			return this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, null, errorOnFailed);
+			return this.pawn.Reserve(this.job.GetTarget(MechInd), this.job, 1, 1, null, errorOnFailed);
 		}
 
 		protected override IEnumerable<Toil> MakeNewToils()
 		{
 			// These conditions are rechecked while the job runs, so the job ends as soon as the
 			// mech dies, despawns, becomes forbidden or loses its womb partway through.
-			this.FailOnDestroyedNullOrForbidden(TargetIndex.A);
-			this.FailOnDespawnedNullOrForbidden(TargetIndex.A);
+			this.FailOnDestroyedNullOrForbidden(MechInd);
+			this.FailOnDespawnedNullOrForbidden(MechInd);
 			this.FailOn(() => {
-				Pawn m = (this.job.GetTarget(TargetIndex.A).Thing as Pawn);
+				Pawn m = (this.job.GetTarget(MechInd).Thing as Pawn);
 				if (m == null) return true;
 				if (m.Dead) return true;
 				if (!MechBabyValidator.HasWomb(m)) return true;
 				return false;
 			});
 
-			Toil prep = Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.Touch);
-			yield return prep;
+			yield return Toils_Goto.GotoThing(MechInd, PathEndMode.Touch);
 
 			// The duration is computed once, when the toils are built, so a skill change during
 			// the job does not shorten or lengthen it.
 			int ticks = MechBabyJobUtility.CalculateWorkTicks(this.pawn);
-			Toil action = Toils_General.WaitWith(TargetIndex.A, ticks, true, true).WithEffect(EffecterDefOf.MechRepairing, TargetIndex.A).PlaySustainerOrSound(SoundDefOf.RepairMech_Touch);
+			Toil action = Toils_General.WaitWith(MechInd, ticks, true, true).WithEffect(EffecterDefOf.MechRepairing, MechInd).PlaySustainerOrSound(SoundDefOf.RepairMech_Touch);
 			// Marks the timed wait as Intellectual work for the game's skill handling.
 			action.activeSkill = (() => SkillDefOf.Intellectual);
 			yield return action;
@@ -60,7 +59,7 @@ namespace MechBaby
 			Toil apply = ToilMaker.MakeToil("RemoveWombApply");
 			apply.initAction = delegate {
 				Pawn actor = apply.actor;
-				Pawn target = this.job.GetTarget(TargetIndex.A).Pawn;
+				Pawn target = this.job.GetTarget(MechInd).Pawn;
 
 				// Ends the job as Errored if target A no longer resolves to a pawn.
 				if (target == null) { actor.jobs.EndCurrentJob(JobCondition.Errored); return; }
@@ -135,21 +134,21 @@ namespace MechBaby
 		public override bool TryMakePreToilReservations(bool errorOnFailed)
 		{
 			// Use multiple steps: first reserve sperm, then reserve mech separately
-			if (!this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, null, errorOnFailed))
+			if (!this.pawn.Reserve(this.job.GetTarget(SpermInd), this.job, 1, 1, null, errorOnFailed))
 				return false;
-			if (!this.pawn.Reserve(this.job.GetTarget(TargetIndex.B), this.job, 1, 1, null, errorOnFailed))
+			if (!this.pawn.Reserve(this.job.GetTarget(MechInd), this.job, 1, 1, null, errorOnFailed))
 				return false;
 			return true;
 		}
 		protected override IEnumerable<Toil> MakeNewToils()
 		{
-			this.FailOnDestroyedNullOrForbidden(TargetIndex.A);
-			this.FailOnDestroyedNullOrForbidden(TargetIndex.B);
-			this.FailOnDespawnedNullOrForbidden(TargetIndex.B);
+			this.FailOnDestroyedNullOrForbidden(SpermInd);
+			this.FailOnDestroyedNullOrForbidden(MechInd);
+			this.FailOnDespawnedNullOrForbidden(MechInd);
 			// The mech must still have a womb, be ovulating and not be pregnant for the whole job;
 			// if ovulation ends on the way, the job fails.
 			this.FailOn(() => {
-				Pawn m = (this.job.GetTarget(TargetIndex.B).Thing as Pawn);
+				Pawn m = (this.job.GetTarget(MechInd).Thing as Pawn);
 				if (m == null) return true;
 				if (m.Dead) return true;
 				if (!MechBabyValidator.HasWomb(m)) return true;
@@ -159,29 +158,29 @@ namespace MechBaby
 			});
 
 			// Walks to the sperm item, picks it up and carries it to the mech.
-			yield return Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.ClosestTouch).FailOnForbidden(TargetIndex.A);
-			yield return Toils_Haul.StartCarryThing(TargetIndex.A, false);
-			yield return Toils_Goto.GotoThing(TargetIndex.B, PathEndMode.Touch);
+			yield return Toils_Goto.GotoThing(SpermInd, PathEndMode.ClosestTouch).FailOnForbidden(SpermInd);
+			yield return Toils_Haul.StartCarryThing(SpermInd, false);
+			yield return Toils_Goto.GotoThing(MechInd, PathEndMode.Touch);
 
 			// Stop the mech's current jobs
 			Toil waitForStop = ToilMaker.MakeToil("StopMechForSperm");
 			// Stops whatever the mech is doing so that it stays in place for the procedure.
 			waitForStop.initAction = delegate {
-				Pawn mech = (Pawn)this.job.GetTarget(TargetIndex.B).Thing;
+				Pawn mech = (Pawn)this.job.GetTarget(MechInd).Thing;
 				mech.jobs.StopAll();
 			};
 			waitForStop.defaultCompleteMode = ToilCompleteMode.Instant;
 			yield return waitForStop;
 
 			int ticks = MechBabyJobUtility.CalculateWorkTicks(this.pawn);
-			Toil work = Toils_General.WaitWith(TargetIndex.B, ticks, true, true)
-				.WithEffect(EffecterDefOf.MechRepairing, TargetIndex.B)
+			Toil work = Toils_General.WaitWith(MechInd, ticks, true, true)
+				.WithEffect(EffecterDefOf.MechRepairing, MechInd)
 				.PlaySustainerOrSound(SoundDefOf.RepairMech_Touch);
 			work.activeSkill = (() => SkillDefOf.Intellectual);
 			// If the mech picks up a new job during the wait, this stops it again on every tick,
 			// keeping the mech still until the work is done.
 			work.tickAction = delegate {
-				Pawn targetPawn = (Pawn)this.job.GetTarget(TargetIndex.B).Thing;
+				Pawn targetPawn = (Pawn)this.job.GetTarget(MechInd).Thing;
 				if (targetPawn.CurJob != null && targetPawn.CurJob.def != JobDefOf.Wait_MaintainPosture)
 					targetPawn.jobs.StopAll();
 			};
@@ -191,7 +190,7 @@ namespace MechBaby
 			Toil apply = ToilMaker.MakeToil("InjectSpermApply");
 			apply.initAction = delegate {
 				Pawn inseminator = apply.actor;
-				Pawn mech = this.job.GetTarget(TargetIndex.B).Pawn;
+				Pawn mech = this.job.GetTarget(MechInd).Pawn;
 				// The carried item is used here rather than target A, because after pickup the
 				// carried thing is the one that gets consumed.
 				Thing sperm = inseminator.carryTracker.CarriedThing;
@@ -251,15 +250,15 @@ namespace MechBaby
 		private const TargetIndex MechInd = TargetIndex.A;
 		public override bool TryMakePreToilReservations(bool errorOnFailed)
 		{
-			return this.pawn.Reserve(this.job.GetTarget(TargetIndex.A), this.job, 1, 1, null, errorOnFailed);
+			return this.pawn.Reserve(this.job.GetTarget(MechInd), this.job, 1, 1, null, errorOnFailed);
 		}
 
 		protected override IEnumerable<Toil> MakeNewToils()
 		{
-			this.FailOnDestroyedNullOrForbidden(TargetIndex.A);
-			this.FailOnDespawnedNullOrForbidden(TargetIndex.A);
+			this.FailOnDestroyedNullOrForbidden(MechInd);
+			this.FailOnDespawnedNullOrForbidden(MechInd);
 			this.FailOn(() => {
-				Pawn target = this.job.GetTarget(TargetIndex.A).Thing as Pawn;
+				Pawn target = this.job.GetTarget(MechInd).Thing as Pawn;
 				if (target == null) return true;
 				if (target.Dead) return true;
 				// The silent lookup makes the job fail if the def is not loaded, instead of
@@ -270,18 +269,18 @@ namespace MechBaby
 				return false;
 			});
 
-			yield return Toils_Goto.GotoThing(TargetIndex.A, PathEndMode.Touch);
+			yield return Toils_Goto.GotoThing(MechInd, PathEndMode.Touch);
 
 			// Perform the extraction with a waiting timer
 			int ticks = MechBabyJobUtility.CalculateWorkTicks(this.pawn);
-			Toil action = Toils_General.WaitWith(TargetIndex.A, ticks, true, true).WithEffect(EffecterDefOf.MechRepairing, TargetIndex.A).PlaySustainerOrSound(SoundDefOf.RepairMech_Touch);
+			Toil action = Toils_General.WaitWith(MechInd, ticks, true, true).WithEffect(EffecterDefOf.MechRepairing, MechInd).PlaySustainerOrSound(SoundDefOf.RepairMech_Touch);
 			action.activeSkill = (() => SkillDefOf.Intellectual);
 			yield return action;
 
 			Toil apply = ToilMaker.MakeToil("ExtractBabyApply");
 			apply.initAction = delegate {
 				Pawn actor = apply.actor;
-				Pawn target = this.job.GetTarget(TargetIndex.A).Pawn;
+				Pawn target = this.job.GetTarget(MechInd).Pawn;
 
 				if (target == null) { actor.jobs.EndCurrentJob(JobCondition.Errored); return; }
 
@@ -337,8 +336,8 @@ namespace MechBaby
 
 		protected override IEnumerable<Toil> MakeNewToils()
 		{
-			this.FailOnDespawnedNullOrForbidden(TargetIndex.A);
-			this.FailOnDespawnedNullOrForbidden(TargetIndex.B);
+			this.FailOnDespawnedNullOrForbidden(MechInd);
+			this.FailOnDespawnedNullOrForbidden(BedInd);
 			this.FailOn(() => {
 				if (Mech == null || Mech.Dead) return true;
 				if (Bed == null) return true;
