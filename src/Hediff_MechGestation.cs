@@ -63,7 +63,7 @@ namespace MechBaby
             ? wombTierExt.gestationDays
             : (GestationProps?.gestationDays ?? 18f);
 
-        private int GestationTicks => (int)(GestationDays * 60000f);
+        private int GestationTicks => (int)(GestationDays * GenDate.TicksPerDay);
 
         /// <summary>
         /// Fraction of gestation elapsed, clamped to 0..1. With 1,080,000 gestation ticks and
