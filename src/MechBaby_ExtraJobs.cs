@@ -163,14 +163,14 @@ namespace MechBaby
 			yield return Toils_Goto.GotoThing(MechInd, PathEndMode.Touch);
 
 			// Stop the mech's current jobs
-			Toil waitForStop = ToilMaker.MakeToil("StopMechForSperm");
+			Toil stopMech = ToilMaker.MakeToil("StopMechForSperm");
 			// Stops whatever the mech is doing so that it stays in place for the procedure.
-			waitForStop.initAction = delegate {
+			stopMech.initAction = delegate {
 				Pawn mech = (Pawn)this.job.GetTarget(MechInd).Thing;
 				mech.jobs.StopAll();
 			};
-			waitForStop.defaultCompleteMode = ToilCompleteMode.Instant;
-			yield return waitForStop;
+			stopMech.defaultCompleteMode = ToilCompleteMode.Instant;
+			yield return stopMech;
 
 			int ticks = MechBabyJobUtility.CalculateWorkTicks(this.pawn);
 			Toil work = Toils_General.WaitWith(MechInd, ticks, true, true)
@@ -409,11 +409,11 @@ namespace MechBaby
 			{
 				SoundDef lovinSound = SoundDef.Named("Lovin");
 				lovinSound?.PlayOneShot(new TargetInfo(pawn.Position, pawn.Map));
-				var gotoJob = JobMaker.MakeJob(JobDefOf.Wait_MaintainPosture);
-				gotoJob.expiryInterval = 2000;
-				gotoJob.checkOverrideOnExpire = false;
-				gotoJob.playerForced = true;
-				Mech.jobs.StartJob(gotoJob, JobCondition.InterruptForced, null, false, true, null, null, false, false, null, false, true, false);
+				var waitJob = JobMaker.MakeJob(JobDefOf.Wait_MaintainPosture);
+				waitJob.expiryInterval = 2000;
+				waitJob.checkOverrideOnExpire = false;
+				waitJob.playerForced = true;
+				Mech.jobs.StartJob(waitJob, JobCondition.InterruptForced, null, false, true, null, null, false, false, null, false, true, false);
 			};
 			lovin.tickAction = delegate
 			{
