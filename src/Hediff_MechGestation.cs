@@ -126,7 +126,6 @@ namespace MechBaby
             // of the method.
             readyHediff.TransferFrom(this);
             pawn.health.AddHediff(readyHediff);
-            MechanitorUtility.GetOverseer(pawn);
             
             // 플레이어에게 알림
             Messages.Message(
